@@ -45,7 +45,7 @@ internal static class Devices
         return names;
     }
 
-    public static List<(string Name, List<(string Text, int Rate)> Modes)> Displays()
+    public static List<(string Name, List<(string Name, int Refresh)> Modes)> Displays()
     {
         List<(string, List<(string, int)>)> displays = [];
         if (SDL_InitSubSystem(0x20) != 0) return displays;
