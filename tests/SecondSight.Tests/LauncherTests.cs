@@ -13,9 +13,10 @@ public class LauncherTests
         Environment.SetEnvironmentVariable("SECOND_SIGHT_DATA_DIR", Directory.CreateTempSubdirectory("SecondSight-data-").FullName);
 
     /// <summary>
-    /// Writes a disc image with a GameCube header and an executable at dolOffset whose one section
-    /// is described by offset, load and size. The section's bytes are zero, so its hash never
-    /// matches the supported release.
+    /// Writes a disc image with a GameCube header that points at dolOffset for the executable. The
+    /// executable's headers stand at 0x440 whatever dolOffset says, with one section described by
+    /// offset, load and size. The section's bytes are zero, so its hash never matches the
+    /// supported release.
     /// </summary>
     static string Image(string id = "GISE36", byte revision = 0, uint offset = 0x100, uint load = 0x80003100, uint size = 0x100, uint dolOffset = 0x440)
     {
