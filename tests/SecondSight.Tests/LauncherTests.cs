@@ -73,8 +73,8 @@ public class LauncherTests
     }
 
     [Theory]
-    [InlineData("GTST01", 0, 0x100u, 0x80003100u, 0x100u, 0x440u, "supports Second Sight USA")]
-    [InlineData("GISE36", 1, 0x100u, 0x80003100u, 0x100u, 0x440u, "supports Second Sight USA")]
+    [InlineData("GTST01", 0, 0x100u, 0x80003100u, 0x100u, 0x440u, "This development build supports")]
+    [InlineData("GISE36", 1, 0x100u, 0x80003100u, 0x100u, 0x440u, "This development build supports")]
     [InlineData("GISE36", 0, 0x80u, 0x80003100u, 0x100u, 0x440u, "Invalid executable section")]
     [InlineData("GISE36", 0, 0x100u, 0x7FFFFF00u, 0x100u, 0x440u, "Invalid executable section")]
     [InlineData("GISE36", 0, 0x100u, 0x817FFF80u, 0x100u, 0x440u, "Invalid executable section")]
