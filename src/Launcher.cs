@@ -772,7 +772,9 @@ public sealed class Launcher : Window
             string? knownDisc = Environment.GetEnvironmentVariable("SECOND_SIGHT_TEST_DISC");
             if (knownDisc != null)
             {
-                // The disc path is set in memory only and never saved.
+                // The disc path is set in memory only. Play's read-back saves the settings after the
+                // game exits, so the saved path is put back once the run ends.
+                string savedImage = window.settings.ImagePath;
                 window.settings.ImagePath = knownDisc;
                 window.Dispatcher.BeginInvoke(window.Play);
                 DispatcherFrame screenshots = new();
@@ -824,6 +826,7 @@ public sealed class Launcher : Window
                 timer.Start();
                 Dispatcher.PushFrame(screenshots);
                 timer.Stop();
+                window.settings.ImagePath = savedImage; Store.Save(window.settings);
                 if (!observed || !reportSeen || !closed || !window.IsVisible) throw new Exception("Play Game and return were not verified");
             }
             window.Close(); app.Shutdown(); return 0;
