@@ -27,7 +27,7 @@ public static class SelfTest
             if (File.Exists(supported))
             {
                 var result = Disc.Import(supported, root, null);
-                if (result.DolSha1 != "357b8fcf906ac33b43d9206ad8ac4911c91850cd" || result.FileCount == 0) throw new Exception("Disc verification failed");
+                if (result.DolSha1 != Disc.ExpectedHash || result.FileCount == 0) throw new Exception("Disc verification failed");
             }
             File.WriteAllText(Path.Combine(Environment.CurrentDirectory, "self-test-result.txt"), "PASS: settings isolation, invalid disc rejection, supported disc verification when available.");
             return 0;
