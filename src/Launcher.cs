@@ -287,8 +287,7 @@ public sealed class Launcher : Window
 
     private async Task<bool> Verify(string path, string title)
     {
-        var content = new StackPanel();
-        var panel = PanelWindow(title, out content);
+        var panel = PanelWindow(title, out var content);
         var label = Note(content, "Opening the disc image…");
         content.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 5, Margin = new Thickness(0, 12, 0, 0) });
         bool busy = true;
@@ -318,7 +317,7 @@ public sealed class Launcher : Window
 
     private async Task<bool> FirstRunPrompt()
     {
-        var content = new StackPanel(); var panel = PanelWindow("Second Sight — Game File Required", out content);
+        var panel = PanelWindow("Second Sight — Game File Required", out var content);
         Note(content, "Second Sight is not included with this PC port. To play, you must provide your own legally dumped copy of the original GameCube game. This project does not provide or download copyrighted game files.");
         Note(content, "Select your Second Sight USA ISO (GISE36, revision 0). The first import recompiles the game for Windows on this computer.");
         bool choose = false;
@@ -403,8 +402,7 @@ public sealed class Launcher : Window
         titleBar.Children.Add(close);
         titleBar.Children.Add(new TextBlock { Text = title, FontSize = 24, Margin = new Thickness(18, 10, 10, 10) });
         titleBar.MouseLeftButtonDown += (_, e) => { if (e.LeftButton == MouseButtonState.Pressed) window.DragMove(); };
-        StackPanel content = new() { Margin = new Thickness(22, 12, 22, 20) };
-        body = content;
+        body = new() { Margin = new Thickness(22, 12, 22, 20) };
         root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = body });
         // Escape closes every panel, which counts as cancel in Edit and FirstRunPrompt.
         window.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) window.Close(); };
@@ -487,7 +485,7 @@ public sealed class Launcher : Window
         StackPanel controls = new();
         string profiles = Path.Combine(Store.Root, "profiles"); Directory.CreateDirectory(profiles);
         var names = new ComboBox { IsEditable = true, ItemsSource = Directory.GetFiles(profiles, "*.json").Select(Path.GetFileNameWithoutExtension).ToArray(), Text = "My controls" };
-        var status = new TextBlock();
+        TextBlock status;
         // Names are 1–48 letters, digits, spaces, _ or -. With no separators or dots allowed, the
         // file stays directly in the profiles folder.
         string ProfilePath() { string name = names.Text.Trim(); if (!System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9 _-]{1,48}$")) throw new InvalidDataException("Use a profile name with letters, numbers, spaces, _ or -."); return System.IO.Path.Combine(profiles, name + ".json"); }
