@@ -197,11 +197,11 @@ public sealed class Launcher : Window
             string ini = Path.Combine(Store.Root, "settings.ini");
             // "1920 × 1080" becomes "1920x1080", and the fullscreen value becomes "1920x1080@60".
             // A refresh rate of 0 means automatic.
-            string internalSize = settings.Resolution.Replace(" ", "").Replace("×", "x");
+            string resolution = settings.Resolution.Replace(" ", "").Replace("×", "x");
             var combined = new Dictionary<string, string>
             {
-                ["display_mode"] = settings.WindowMode.ToLowerInvariant(), ["window_size"] = internalSize,
-                ["fullscreen_resolution"] = internalSize + "@" + settings.RefreshRate,
+                ["display_mode"] = settings.WindowMode.ToLowerInvariant(), ["window_size"] = resolution,
+                ["fullscreen_resolution"] = resolution + "@" + settings.RefreshRate,
                 ["aspect"] = settings.Scaling == "Stretch" ? "stretch" : "original", ["vsync"] = settings.VSync ? "on" : "off",
                 ["master_volume"] = Math.Clamp((int)settings.GameVolume, 0, 100).ToString()
             };
@@ -775,13 +775,13 @@ public sealed class Launcher : Window
                 string savedImage = window.settings.ImagePath;
                 window.settings.ImagePath = knownDisc;
                 window.Dispatcher.BeginInvoke(window.Play);
-                DispatcherFrame screenshots = new();
+                DispatcherFrame frame = new();
                 DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(200) };
                 Stopwatch watch = Stopwatch.StartNew(); bool observed = false, closed = false; bool reportRequested = false, reportSeen = false;
                 timer.Tick += (_, _) => {
                     Window? failure = app.Windows.OfType<Window>().FirstOrDefault(w => w.Title == "ISO setup failed");
                     // A failed ISO setup or 30 minutes ends the loop. The final check then throws.
-                    if (failure != null || watch.Elapsed.TotalMinutes > 30) { failure?.Close(); screenshots.Continue = false; return; }
+                    if (failure != null || watch.Elapsed.TotalMinutes > 30) { failure?.Close(); frame.Continue = false; return; }
                     Process? game = window.runningGame;
                     // The eight-second wait gives the game time to start before the report event
                     // is signalled.
@@ -819,10 +819,10 @@ public sealed class Launcher : Window
                     }
                     // The run ends once Play's finally has shown the launcher again after the game
                     // closed.
-                    if ((observed && closed && window.IsVisible) || watch.Elapsed.TotalMinutes > 30) screenshots.Continue = false;
+                    if ((observed && closed && window.IsVisible) || watch.Elapsed.TotalMinutes > 30) frame.Continue = false;
                 };
                 timer.Start();
-                Dispatcher.PushFrame(screenshots);
+                Dispatcher.PushFrame(frame);
                 timer.Stop();
                 window.settings.ImagePath = savedImage; Store.Save(window.settings);
                 if (!observed || !reportSeen || !closed || !window.IsVisible) throw new Exception("Play Game and return were not verified");
