@@ -20,7 +20,7 @@ public sealed class Launcher : Window
     private static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(12, 22, 29));
     private static readonly Brush Edge = new SolidColorBrush(Color.FromRgb(64, 173, 193));
     private Settings settings;
-    private readonly System.Windows.Media.MediaPlayer music = new();
+    private readonly MediaPlayer music = new();
     private string? preparedRuntime;
     private Process? runningGame;
 
@@ -47,7 +47,7 @@ public sealed class Launcher : Window
         Border drag = new() { Width = 1480, Height = 210, Background = Brushes.Transparent };
         root.Children.Add(drag);
         drag.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; else DragMove(); };
-        System.Windows.Controls.Viewbox scaled = new() { Stretch = Stretch.Uniform };
+        Viewbox scaled = new() { Stretch = Stretch.Uniform };
         scaled.Child = root;
         Content = scaled;
 
@@ -488,16 +488,16 @@ public sealed class Launcher : Window
         TextBlock status;
         // Names are 1–48 letters, digits, spaces, _ or -. With no separators or dots allowed, the
         // file stays directly in the profiles folder.
-        string ProfilePath() { string name = names.Text.Trim(); if (!System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9 _-]{1,48}$")) throw new InvalidDataException("Use a profile name with letters, numbers, spaces, _ or -."); return System.IO.Path.Combine(profiles, name + ".json"); }
+        string ProfilePath() { string name = names.Text.Trim(); if (!System.Text.RegularExpressions.Regex.IsMatch(name, "^[A-Za-z0-9 _-]{1,48}$")) throw new InvalidDataException("Use a profile name with letters, numbers, spaces, _ or -."); return Path.Combine(profiles, name + ".json"); }
         // Only control fields are replaced, and only in the draft. The fields are rebuilt so the
         // buttons show the new values.
         void ApplyProfile(Settings from) { s.Keys = from.Keys; s.PadButtons = from.PadButtons; s.MouseX = from.MouseX; s.MouseY = from.MouseY; s.InvertX = from.InvertX; s.InvertY = from.InvertY; s.PadSlot = from.PadSlot; s.PadInvertY = from.PadInvertY; s.StickGain = from.StickGain; s.StickDeadzone = from.StickDeadzone; s.Rumble = from.Rumble; controls.Children.Clear(); ControlFields(controls, s); }
         Note(panel, "Control profile"); panel.Children.Add(names); status = Note(panel, "");
         // The profile holds only control fields. It is written to a .tmp and moved over the target
         // so an interrupted save leaves no partial file.
-        ActionButton(panel, "Save named profile", () => { try { string file = ProfilePath(); System.IO.File.WriteAllText(file + ".tmp", System.Text.Json.JsonSerializer.Serialize(new { Keys = s.Keys, PadButtons = s.PadButtons, s.MouseX, s.MouseY, s.InvertX, s.InvertY, s.PadSlot, s.PadInvertY, s.StickGain, s.StickDeadzone, s.Rumble })); System.IO.File.Move(file + ".tmp", file, true); names.ItemsSource = System.IO.Directory.GetFiles(profiles, "*.json").Select(System.IO.Path.GetFileNameWithoutExtension).ToArray(); status.Text = "Profile saved."; } catch (Exception ex) { status.Text = ex.Message; } });
+        ActionButton(panel, "Save named profile", () => { try { string file = ProfilePath(); File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(new { Keys = s.Keys, PadButtons = s.PadButtons, s.MouseX, s.MouseY, s.InvertX, s.InvertY, s.PadSlot, s.PadInvertY, s.StickGain, s.StickDeadzone, s.Rumble })); File.Move(file + ".tmp", file, true); names.ItemsSource = Directory.GetFiles(profiles, "*.json").Select(Path.GetFileNameWithoutExtension).ToArray(); status.Text = "Profile saved."; } catch (Exception ex) { status.Text = ex.Message; } });
         // A profile missing Keys or PadButtons is rejected before anything changes.
-        ActionButton(panel, "Load named profile", () => { try { var loaded = System.Text.Json.JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(ProfilePath())); if (loaded?.Keys is null || loaded.PadButtons is null) throw new InvalidDataException("Invalid profile."); ApplyProfile(loaded); status.Text = "Profile loaded. Save changes to apply it."; } catch (Exception ex) { status.Text = ex.Message; } });
+        ActionButton(panel, "Load named profile", () => { try { var loaded = JsonSerializer.Deserialize<Settings>(File.ReadAllText(ProfilePath())); if (loaded?.Keys is null || loaded.PadButtons is null) throw new InvalidDataException("Invalid profile."); ApplyProfile(loaded); status.Text = "Profile loaded. Save changes to apply it."; } catch (Exception ex) { status.Text = ex.Message; } });
         ActionButton(panel, "Restore all control defaults", () => ApplyProfile(new Settings()));
         panel.Children.Add(controls); ControlFields(controls, s);
     }
@@ -594,10 +594,10 @@ public sealed class Launcher : Window
                 Task<string> read = child.StandardOutput.ReadToEndAsync();
                 await child.WaitForExitAsync();
                 string output = (await read).Trim();
-                var cpu = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", "Unavailable");
+                var cpu = Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", "Unavailable");
                 var controllers = Devices.Controllers();
                 // Shifting the free byte count by 30 gives whole GiB: 53,687,091,200 >> 30 = 50.
-                result.Text = $"CPU   {cpu}\nLogical processors   {Environment.ProcessorCount}\nRAM   {Devices.Memory()}\nArchitecture   {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}\nAudio outputs   {string.Join(", ", Devices.Audio())}\nControllers   {(controllers.Count == 0 ? "None detected" : string.Join(", ", controllers))}\n\n{(output.Length == 0 ? "Windows hardware information unavailable." : output)}\n\nInstallation   {AppContext.BaseDirectory}\nFree space   {new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory)!).AvailableFreeSpace >> 30} GiB\nDisc image   {(File.Exists(settings.ImagePath) ? "Present" : "Missing")}\n.NET   {Environment.Version}";
+                result.Text = $"CPU   {cpu}\nLogical processors   {Environment.ProcessorCount}\nRAM   {Devices.Memory()}\nArchitecture   {RuntimeInformation.OSArchitecture}\nAudio outputs   {string.Join(", ", Devices.Audio())}\nControllers   {(controllers.Count == 0 ? "None detected" : string.Join(", ", controllers))}\n\n{(output.Length == 0 ? "Windows hardware information unavailable." : output)}\n\nInstallation   {AppContext.BaseDirectory}\nFree space   {new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory)!).AvailableFreeSpace >> 30} GiB\nDisc image   {(File.Exists(settings.ImagePath) ? "Present" : "Missing")}\n.NET   {Environment.Version}";
             } catch (Exception ex) { result.Text = ex.Message; }
         };
         panel.ShowDialog();
@@ -616,8 +616,8 @@ public sealed class Launcher : Window
         }
         var panel = PanelWindow("Report a Bug", out var content);
         var fields = new Dictionary<string, TextBox>();
-        string banner = System.IO.Path.Combine(AppContext.BaseDirectory, "assets", "menu", "report.png");
-        if (System.IO.File.Exists(banner)) content.Children.Add(new Image { Source = new BitmapImage(new Uri(banner)), Stretch = Stretch.Uniform });
+        string banner = Path.Combine(AppContext.BaseDirectory, "assets", "menu", "report.png");
+        if (File.Exists(banner)) content.Children.Add(new Image { Source = new BitmapImage(new Uri(banner)), Stretch = Stretch.Uniform });
         panel.Width = Math.Min(1060, SystemParameters.WorkArea.Width); panel.Height = Math.Min(880, SystemParameters.WorkArea.Height);
         panel.Background = new SolidColorBrush(Color.FromRgb(21, 5, 8));
         Grid columns = new();
@@ -699,7 +699,7 @@ public sealed class Launcher : Window
         // The payload is built when it is used, so it reflects the current fields. Empty steps are
         // dropped and the rest renumbered: "a", "", "b" become "1. a\n2. b". System.Text.Json
         // writes the screenshot bytes as a base64 string.
-        string Payload() => System.Text.Json.JsonSerializer.Serialize(new {
+        string Payload() => JsonSerializer.Serialize(new {
             app = "1.0.0", category, severity, frequency,
             fields = fields.ToDictionary(x => x.Key, x => x.Value.Text).Concat([KeyValuePair.Create("Steps to reproduce", string.Join("\n", stepFields.Select(t => t.Text.Trim()).Where(t => t.Length > 0).Select((t, i) => $"{i + 1}. {t}"))) ]).ToDictionary(x => x.Key, x => x.Value),
             diagnostic = attach ? diagnostic : null, log = preview.Text, screenshotPng = screenshot
@@ -710,7 +710,7 @@ public sealed class Launcher : Window
         send.Click += async (_, _) => {
             if (fields.Values.Any(x => string.IsNullOrWhiteSpace(x.Text)) || string.Join("\n", stepFields.Select(t => t.Text.Trim()).Where(t => t.Length > 0)).Length == 0)
             { status.Text = "Enter a bug title, description and at least one step."; return; }
-            string service = System.IO.Path.Combine(AppContext.BaseDirectory, "report-service.url");
+            string service = Path.Combine(AppContext.BaseDirectory, "report-service.url");
             // The endpoint comes from report-service.url beside the executable and must be an
             // absolute https URI. Otherwise only the local copy is available.
             if (!File.Exists(service) || !Uri.TryCreate(File.ReadAllText(service).Trim(), UriKind.Absolute, out Uri? endpoint) || endpoint.Scheme != "https")
@@ -721,7 +721,7 @@ public sealed class Launcher : Window
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
                 using var reply = await client.PostAsync(endpoint, new StringContent(Payload(), System.Text.Encoding.UTF8, "application/json"));
                 reply.EnsureSuccessStatusCode();
-                using var json = System.Text.Json.JsonDocument.Parse(await reply.Content.ReadAsStringAsync());
+                using var json = JsonDocument.Parse(await reply.Content.ReadAsStringAsync());
                 string? id = json.RootElement.GetProperty("id").GetString();
                 // The receipt must be exactly six uppercase letters or digits with exactly one
                 // letter. "12A456" passes; "123456" and "AB1234" fail.
@@ -756,7 +756,7 @@ public sealed class Launcher : Window
                 // This callback is queued at ApplicationIdle. It runs inside the nested loop of
                 // the page's ShowDialog, records the dialog's title and closes it, which lets
                 // Open(n) return.
-                _ = window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() =>
+                _ = window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
                 {
                     var child = app.Windows.OfType<Window>().LastOrDefault(w => !ReferenceEquals(w, window));
                     if (child != null) { title = child.Title; child.Close(); }
