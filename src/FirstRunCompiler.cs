@@ -1,30 +1,31 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace SecondSight;
 
 internal static class Devices
 {
-    [System.Runtime.InteropServices.DllImport("kernel32")] static extern bool GlobalMemoryStatusEx(ref MemoryInfo info);
+    [DllImport("kernel32")] static extern bool GlobalMemoryStatusEx(ref MemoryInfo info);
 
     const string SDL = "runtime/SDL2.dll";
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_InitSubSystem(uint flags);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern void SDL_QuitSubSystem(uint flags);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_NumJoysticks();
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_IsGameController(int device);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern nint SDL_JoystickNameForIndex(int device);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_GetNumAudioDevices(int recording);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern nint SDL_GetAudioDeviceName(int index, int recording);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_GetNumVideoDisplays();
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern nint SDL_GetDisplayName(int index);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_GetNumDisplayModes(int index);
-    [System.Runtime.InteropServices.DllImport(SDL)] static extern int SDL_GetDisplayMode(int index, int mode, out Mode info);
+    [DllImport(SDL)] static extern int SDL_InitSubSystem(uint flags);
+    [DllImport(SDL)] static extern void SDL_QuitSubSystem(uint flags);
+    [DllImport(SDL)] static extern int SDL_NumJoysticks();
+    [DllImport(SDL)] static extern int SDL_IsGameController(int device);
+    [DllImport(SDL)] static extern nint SDL_JoystickNameForIndex(int device);
+    [DllImport(SDL)] static extern int SDL_GetNumAudioDevices(int recording);
+    [DllImport(SDL)] static extern nint SDL_GetAudioDeviceName(int index, int recording);
+    [DllImport(SDL)] static extern int SDL_GetNumVideoDisplays();
+    [DllImport(SDL)] static extern nint SDL_GetDisplayName(int index);
+    [DllImport(SDL)] static extern int SDL_GetNumDisplayModes(int index);
+    [DllImport(SDL)] static extern int SDL_GetDisplayMode(int index, int mode, out Mode info);
 
     public static string Memory()
     {
-        MemoryInfo info = new() { Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<MemoryInfo>() };
+        MemoryInfo info = new() { Length = (uint)Marshal.SizeOf<MemoryInfo>() };
         if (!GlobalMemoryStatusEx(ref info)) return "Unavailable";
         return $"{info.Total / 1073741824.0:F1} GiB total, {info.Available / 1073741824.0:F1} GiB available ({info.Load}% used)";
     }
@@ -37,7 +38,7 @@ internal static class Devices
         {
             for (int i = 0; i < SDL_GetNumAudioDevices(0); i++)
             {
-                string? name = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(SDL_GetAudioDeviceName(i, 0));
+                string? name = Marshal.PtrToStringUTF8(SDL_GetAudioDeviceName(i, 0));
                 if (name is not null) names.Add(name);
             }
         }
@@ -58,7 +59,7 @@ internal static class Devices
                 {
                     if (SDL_GetDisplayMode(display, mode, out Mode value) == 0) modes.Add(($"{value.Width} × {value.Height}", value.Rate));
                 }
-                displays.Add((System.Runtime.InteropServices.Marshal.PtrToStringUTF8(SDL_GetDisplayName(display)) ?? $"Display {display + 1}", modes.Distinct().ToList()));
+                displays.Add((Marshal.PtrToStringUTF8(SDL_GetDisplayName(display)) ?? $"Display {display + 1}", modes.Distinct().ToList()));
             }
         }
         finally { SDL_QuitSubSystem(0x20); }
@@ -72,20 +73,20 @@ internal static class Devices
         try
         {
             for (int i = 0; i < SDL_NumJoysticks(); i++)
-                if (SDL_IsGameController(i) != 0) names.Add(System.Runtime.InteropServices.Marshal.PtrToStringUTF8(SDL_JoystickNameForIndex(i)) ?? "Gamepad");
+                if (SDL_IsGameController(i) != 0) names.Add(Marshal.PtrToStringUTF8(SDL_JoystickNameForIndex(i)) ?? "Gamepad");
         }
         finally { SDL_QuitSubSystem(0x2000); }
         return names;
     }
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential)]
     struct MemoryInfo
     {
         public uint Length, Load;
         public ulong Total, Available, PageTotal, PageAvailable, VirtualTotal, VirtualAvailable, Extended;
     }
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential)]
     struct Mode { public uint Format; public int Width, Height, Rate; public nint Driver; }
 }
 
